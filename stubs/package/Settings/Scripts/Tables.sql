@@ -1,0 +1,12 @@
+USE [DatabaseName]
+GO
+CREATE TABLE [dbo].[Users] (
+	[Id] INT IDENTITY(1,1) PRIMARY KEY,
+	[UserName] NVARCHAR(256) NOT NULL
+)
+GO
+CREATE TABLE [dbo].[Settings] (
+	[Name] NVARCHAR(128) PRIMARY KEY,
+	[Value] NVARCHAR(MAX) NULL
+)
+GO
