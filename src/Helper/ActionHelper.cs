@@ -376,6 +376,8 @@ namespace ADCS.Helper
                     {
                         command.ExecuteNonQuery();
                     }
+                    operationEntries.ConnectionString = new System.Data.EntityClient.EntityConnectionStringBuilder
+                        {Provider = "System.Data.SqlClient", ProviderConnectionString = new SqlConnectionStringBuilder(builder.ConnectionString) {InitialCatalog = operationEntries.DbName}.ConnectionString}.ToString();
                     using (SqlCommand command = new SqlCommand(dbQuery, connection))
                     {
                         command.ExecuteNonQuery();
@@ -616,6 +618,7 @@ namespace ADCS.Helper
         {
             string path = Path.Combine(
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"ADCS\Install"), @"adcs.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "Installed");
             Process.Start(path);
         }
@@ -905,10 +908,10 @@ namespace ADCS.Helper
 
         public void CreateBackupConfigFile()
         {
-            if (File.Exists(_operationEntries.InstallPath + @"\web.config") && !Directory.Exists(_operationEntries.InstallPath + ADCSConstants.AppBackupFolder))
+            if (File.Exists(_operationEntries.InstallPath + @"\Web.Config") && !Directory.Exists(_operationEntries.InstallPath + ADCSConstants.AppBackupFolder))
             {
                 Directory.CreateDirectory(_operationEntries.InstallPath + ADCSConstants.AppBackupFolder);
-                File.Copy(_operationEntries.InstallPath + @"\web.config", _operationEntries.InstallPath + ADCSConstants.AppBackupFolder + @"\web.config", true);
+                File.Copy(_operationEntries.InstallPath + @"\Web.Config", _operationEntries.InstallPath + ADCSConstants.AppBackupFolder + @"\Web.Config", true);
             }
         }
 
@@ -924,7 +927,7 @@ namespace ADCS.Helper
         {
             if (Directory.Exists(_operationEntries.InstallPath + ADCSConstants.AppBackupFolder))
             {
-                File.Copy(_operationEntries.InstallPath + ADCSConstants.AppBackupFolder + @"\web.config", _operationEntries.InstallPath + @"\web.config", true);
+                File.Copy(_operationEntries.InstallPath + ADCSConstants.AppBackupFolder + @"\Web.Config", _operationEntries.InstallPath + @"\Web.Config", true);
             }
         }
 
