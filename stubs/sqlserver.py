@@ -65,11 +65,9 @@ def rpc(payload):
     values = []
     while pos < len(payload):
         pos += 2 + 2 * payload[pos]  # name length, name and status byte
-        if payload[pos] == 0xE7:  # NVARCHAR: type, max length, collation, then length and text
-            length, pos = struct.unpack_from('<H', payload, pos + 8)[0], pos + 10
-        else:  # NTEXT: type, max length, collation, then length and text
-            length, pos = struct.unpack_from('<i', payload, pos + 10)[0], pos + 14
-        null = length in (0xFFFF, -1)
+        # NVARCHAR: type, max length, collation, then length and text
+        length, pos = struct.unpack_from('<H', payload, pos + 8)[0], pos + 10
+        null = length == 0xFFFF
         values.append(None if null else payload[pos:pos + length].decode('utf-16-le'))
         pos += 0 if null else length
     names = re.findall(r'(@\w+)\s', values[1] or '')
