@@ -4,8 +4,8 @@
 Usage: python3 stubs/sqlserver.py <port> <admin user> <admin password>
 Listens on 127.0.0.1:<port> (Data Source=localhost,<port>). It accepts the admin login and each login that
 CREATE LOGIN <name> WITH PASSWORD = '<password>' makes, and refuses any other. It keeps the set of databases
-(CREATE DATABASE / DROP DATABASE) and answers the parameterized lookups in sys.databases from it. Every
-other statement is acknowledged. Each statement received is printed.
+(CREATE DATABASE / DROP DATABASE), answers the parameterized lookups in sys.databases from it and refuses a USE
+of a database that it doesn't hold. Every other statement is acknowledged. Each statement received is printed.
 """
 import re
 import socketserver
@@ -86,6 +86,9 @@ def run(statement, parameters):
             if name(db) in databases:
                 return error(1801, "Database '%s' already exists. Choose a different database name." % name(db))
             databases.add(name(db))
+        used = re.match(r'\s*USE \[((?:[^\]]|\]\])*)\]', statement, re.I)
+        if used and name(used.group(1)) not in databases:
+            return error(911, "Database '%s' does not exist." % name(used.group(1)))
         lookup = re.search(r'^\s*SELECT .* FROM sys\.databases WHERE name = (@\w+)', statement, re.I)
         if lookup:
             return int_row(5) if parameters.get(lookup.group(1)) in databases else done(0x0010)

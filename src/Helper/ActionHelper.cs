@@ -894,12 +894,12 @@ namespace ADCS.Helper
                     }
                 }
             }
-            catch (SqlException ex)
+            catch (Exception ex)
             {
                 _errorDto.ExceptionMessage = ex.Message;
-                _errorDto.IsSuccess = true;
+                _errorDto.IsSuccess = false;
                 _errorDto.ErrorDesc = ADCSConstants.DatabaseUpdateError;
-                return true;
+                return false;
             }
             _errorDto.IsSuccess = false;
             _errorDto.ErrorDesc = ADCSConstants.DatabaseUpdateError;

@@ -92,6 +92,31 @@ namespace ADCS.Tests
         }
 
         [Fact]
+        public void FailedDatabaseUpdateStopsUpdateAndRestoresWebConfig()
+        {
+            Directory.CreateDirectory(_installPath);
+            var (exitCode, output) = Adcs("update", _installPath);
+            Assert.True(exitCode == 1, output);
+            Assert.Contains("Updating database. Error occurred while updating database.", output);
+
+            Assert.Equal(0, Install("Dropped", StandIns.AdminPassword).Item1);
+            var installed = InstalledConnection().ConnectionString;
+            using (var connection = new SqlConnection(AdminConnection()))
+            using (var command = new SqlCommand("DROP DATABASE [Dropped];", connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+
+            (exitCode, output) = Adcs("update", _installPath);
+
+            Assert.True(exitCode == 1, output);
+            Assert.Contains("Updating database. Error occurred while updating database. Database 'Dropped' does not exist.", output);
+            Assert.DoesNotContain("Updating connection string.", output);
+            Assert.Equal(installed, InstalledConnection().ConnectionString);
+        }
+
+        [Fact]
         public void UninstallRemovesSiteAndFolder()
         {
             Assert.Equal(0, Install("Uninstall", StandIns.AdminPassword).Item1);
