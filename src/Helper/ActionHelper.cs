@@ -248,28 +248,29 @@ namespace ADCS.Helper
             try
             {
                 //Connect to ISS manager
-                var manager = new ServerManager();
-
-                var websiteName = ADCSConstants.WebsiteName;
-                var appPool = ADCSConstants.AppPoolName;
-                const string ipAddress = "";
-                const string hostName = "";
-                var binding = hostName + ":" + ADCSConstants.AppPort + ":" + ipAddress;
-
-                //Check if site exists
-                if (!_generalHelper.IsSiteExists(websiteName))
+                using (var manager = new ServerManager())
                 {
-                    //Create site
-                    var site = manager.Sites.Add(websiteName, "http", binding, physicalPath);
-                    site.ApplicationDefaults.ApplicationPoolName = appPool;
-                    site.TraceFailedRequestsLogging.Enabled = true;
-                    site.TraceFailedRequestsLogging.Directory = physicalPath;
+                    var websiteName = ADCSConstants.WebsiteName;
+                    var appPool = ADCSConstants.AppPoolName;
+                    const string ipAddress = "";
+                    const string hostName = "";
+                    var binding = hostName + ":" + ADCSConstants.AppPort + ":" + ipAddress;
 
-                    //Save site
-                    manager.CommitChanges();
-                    _errorDto.IsSuccess = true;
-                    _errorDto.ErrorDesc = ADCSConstants.WebsiteSuccess;
-                    return true;
+                    //Check if site exists
+                    if (!_generalHelper.IsSiteExists(websiteName))
+                    {
+                        //Create site
+                        var site = manager.Sites.Add(websiteName, "http", binding, physicalPath);
+                        site.ApplicationDefaults.ApplicationPoolName = appPool;
+                        site.TraceFailedRequestsLogging.Enabled = true;
+                        site.TraceFailedRequestsLogging.Directory = physicalPath;
+
+                        //Save site
+                        manager.CommitChanges();
+                        _errorDto.IsSuccess = true;
+                        _errorDto.ErrorDesc = ADCSConstants.WebsiteSuccess;
+                        return true;
+                    }
                 }
                 _errorDto.ExceptionMessage = "Website already exist.";
             }
@@ -653,19 +654,20 @@ namespace ADCS.Helper
             try
             {
                 //Connect to ISS manager
-                var manager = new ServerManager();
-
-                var websiteName = siteName.Replace("www.", string.Empty).Replace(".com", string.Empty);
-
-                //Check if site exists
-                if (_generalHelper.IsSiteExists(websiteName))
+                using (var manager = new ServerManager())
                 {
-                    var site = manager.Sites[websiteName];
-                    manager.Sites.Remove(site);
-                    manager.CommitChanges();
-                    _errorDto.IsSuccess = true;
-                    _errorDto.ErrorDesc = "Success: Website removed successfully.";
-                    return true;
+                    var websiteName = siteName.Replace("www.", string.Empty).Replace(".com", string.Empty);
+
+                    //Check if site exists
+                    if (_generalHelper.IsSiteExists(websiteName))
+                    {
+                        var site = manager.Sites[websiteName];
+                        manager.Sites.Remove(site);
+                        manager.CommitChanges();
+                        _errorDto.IsSuccess = true;
+                        _errorDto.ErrorDesc = "Success: Website removed successfully.";
+                        return true;
+                    }
                 }
             }
             catch (Exception ex)
