@@ -101,12 +101,7 @@ namespace ADCS.Tests
 
             Assert.Equal(0, Install("Dropped", StandIns.AdminPassword).Item1);
             var installed = InstalledConnection().ConnectionString;
-            using (var connection = new SqlConnection(AdminConnection()))
-            using (var command = new SqlCommand("DROP DATABASE [Dropped];", connection))
-            {
-                connection.Open();
-                command.ExecuteNonQuery();
-            }
+            RunAsAdmin("DROP DATABASE [Dropped];");
 
             (exitCode, output) = Adcs("update", _installPath);
 
@@ -161,12 +156,7 @@ namespace ADCS.Tests
         [Fact]
         public void TakenDatabaseNameGetsNumberedNameAndLogin()
         {
-            using (var connection = new SqlConnection(AdminConnection()))
-            using (var command = new SqlCommand("CREATE DATABASE [Taken];", connection))
-            {
-                connection.Open();
-                command.ExecuteNonQuery();
-            }
+            RunAsAdmin("CREATE DATABASE [Taken];");
 
             var (exitCode, output) = Install("Taken", StandIns.AdminPassword);
 
@@ -218,6 +208,16 @@ namespace ADCS.Tests
         private string AdminConnection()
         {
             return "Data Source=localhost," + _standIns.SqlPort + ";User ID=sa;Password=" + StandIns.AdminPassword;
+        }
+
+        private void RunAsAdmin(string sql)
+        {
+            using (var connection = new SqlConnection(AdminConnection()))
+            using (var command = new SqlCommand(sql, connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
         }
 
         private bool DatabaseExists(string name)
