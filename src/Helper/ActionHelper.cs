@@ -88,9 +88,7 @@ namespace ADCS.Helper
             catch (Exception ex)
             {
                 _errorDto.ExceptionMessage = ex.Message;
-                {
-                    return _errorDto;
-                }
+                return _errorDto;
             }
             return _errorDto;
         }
@@ -142,9 +140,7 @@ namespace ADCS.Helper
             catch (Exception ex)
             {
                 _errorDto.ExceptionMessage = ex.Message;
-                {
-                    return _errorDto;
-                }
+                return _errorDto;
             }
             return _errorDto;
         }
@@ -195,9 +191,7 @@ namespace ADCS.Helper
             catch (Exception ex)
             {
                 _errorDto.ExceptionMessage = ex.Message;
-                {
-                    return _errorDto;
-                }
+                return _errorDto;
             }
             return _errorDto;
         }
@@ -232,9 +226,7 @@ namespace ADCS.Helper
             catch (Exception ex)
             {
                 _errorDto.ExceptionMessage = ex.Message;
-                {
-                    return _errorDto;
-                }
+                return _errorDto;
             }
             return _errorDto;
         }
@@ -306,11 +298,9 @@ namespace ADCS.Helper
             catch (Exception ex)
             {
                 _errorDto.ExceptionMessage = ex.Message;
-                {
-                    _errorDto.IsSuccess = false;
-                    _errorDto.ErrorDesc = ADCSConstants.AppPoolError;
-                    return;
-                }
+                _errorDto.IsSuccess = false;
+                _errorDto.ErrorDesc = ADCSConstants.AppPoolError;
+                return;
             }
             _errorDto.IsSuccess = true;
             _errorDto.ErrorDesc = ADCSConstants.AppPoolSuccess;
