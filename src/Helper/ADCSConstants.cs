@@ -5,7 +5,7 @@ namespace ADCS.Helper
 /// </summary>
     internal static class ADCSConstants
     {
-        //Step names (RollbackSteps matches them by value)
+        //Step names (RollbackSteps switches on them)
         public const string DownloadFile = "Downloading file.";
         public const string ExtractFile = "Extracting file.";
         public const string Database = "Creating database.";

@@ -159,28 +159,28 @@ namespace ADCS.Helper
                     switch (unInstallStep.StepName)
                     {
                         //Download File
-                        case "Downloading file.":
+                        case ADCSConstants.DownloadFile:
                         {
                             RemoveWebFolder(_operationEntries);
                             break;
                         }
                         //Website Creation
-                        case "Creating website":
+                        case ADCSConstants.WebsiteCreation:
                         {
                             RemoveWebsite(ADCSConstants.WebsiteName, _operationEntries.InstallPath);
                             break;
                         }
                         //App Pool Creation
-                        case "Creating app pool.":
+                        case ADCSConstants.AppPoolCreation:
                         {
                             RemoveAppPool();
                             break;
                         }
                         //Database
-                        case "Creating database.":
+                        case ADCSConstants.Database:
                         {
                             RemoveDatabase(_operationEntries);
-                            _errorDto.StepName = "Creating database.";
+                            _errorDto.StepName = ADCSConstants.Database;
                             break;
                         }
                         default:
@@ -673,11 +673,11 @@ namespace ADCS.Helper
         {
             try
             {
-                if (_generalHelper.IsAppPoolExists("ADConnectPool"))
+                if (_generalHelper.IsAppPoolExists(ADCSConstants.AppPoolName))
                 {
                     using (ServerManager serverManager = new ServerManager())
                     {
-                        serverManager.ApplicationPools["ADConnectPool"].Delete();
+                        serverManager.ApplicationPools[ADCSConstants.AppPoolName].Delete();
                         serverManager.CommitChanges();
                         _errorDto.IsSuccess = true;
                         _errorDto.ErrorDesc = "Success: App pool removed successfully.";
