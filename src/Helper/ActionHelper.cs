@@ -239,14 +239,14 @@ namespace ADCS.Helper
         {
             try
             {
-                //Connect to ISS manager
+                //Connect to IIS manager
                 using (var manager = new ServerManager())
                 {
                     var websiteName = ADCSConstants.WebsiteName;
                     var appPool = ADCSConstants.AppPoolName;
                     const string ipAddress = "";
                     const string hostName = "";
-                    var binding = hostName + ":" + ADCSConstants.AppPort + ":" + ipAddress;
+                    var binding = ipAddress + ":" + ADCSConstants.AppPort + ":" + hostName;
 
                     //Check if site exists
                     if (!_generalHelper.IsSiteExists(websiteName))
@@ -643,7 +643,7 @@ namespace ADCS.Helper
         {
             try
             {
-                //Connect to ISS manager
+                //Connect to IIS manager
                 using (var manager = new ServerManager())
                 {
                     var websiteName = siteName.Replace("www.", string.Empty).Replace(".com", string.Empty);
