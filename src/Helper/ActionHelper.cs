@@ -326,7 +326,7 @@ namespace ADCS.Helper
                     var isDbExists = _generalHelper.CheckDatabaseExists(builder, operationEntries.DbName);
 
                     var dbQuery = "";
-                    var password = new GeneralHelper().CreatePassword(8, 2);
+                    var password = _generalHelper.CreatePassword(8, 2);
 
                     OperationEntries.OperationEntry.AdcsDbPassword = password;
 
@@ -387,8 +387,7 @@ namespace ADCS.Helper
                     sqlConnection.Open();
 
                     //Variables
-                    GeneralHelper helper = new GeneralHelper();
-                    var setting = helper.ConvertSettingXml(operationEntries.InstallPath + "\\Settings\\settings.xml");
+                    var setting = _generalHelper.ConvertSettingXml(operationEntries.InstallPath + "\\Settings\\settings.xml");
                     
                     if (setting != null)
                     {
@@ -859,8 +858,7 @@ namespace ADCS.Helper
                     sqlConnection.Open();
 
                     //Variables
-                    GeneralHelper helper = new GeneralHelper();
-                    var setting = helper.ConvertSettingXml(operationEntries.InstallPath + "\\Settings\\settings.xml");
+                    var setting = _generalHelper.ConvertSettingXml(operationEntries.InstallPath + "\\Settings\\settings.xml");
 
                     if (setting != null)
                     {
